@@ -1,6 +1,5 @@
 using Torritix.Client.Framework.Agent;
 using Torritix.Client.Framework.Common;
-using Torritix.TrustedDevice.Agent.Plugin.BiosEventCapture;
 using Torritix.TrustedDevice.Common;
 using Torritix.TrustedDevice.Common.DataObjects;
 using Torritix.TrustedDevice.Common.Enums;
@@ -233,9 +232,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
                         throw new InvalidOperationException("Could not find Secure Event Log Manager");
                     }
 
-                    // Retention is read from the BIOS event capture policy, not from
-                    // KernelMsgLogPolicy.
-                    var policy = AcquireInterfaceForPolicy()?.GetPolicy<BiosEventCapturePolicy>("BiosEventCapturePolicy");
+                    var policy = AcquireInterfaceForPolicy()?.GetPolicy<KernelMsgLogPolicy>("KernelMsgLogPolicy");
                     if (policy == null)
                     {
                         throw new InvalidOperationException("Could not load Policy");
@@ -244,7 +241,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
                     // The queue is opened before the native interface is created, so incoming log
                     // messages have a queue to post to.
                     _kernelMsgsLog = MyCreateEventQueue(KernelMsgsQueueKeyLength, KernelMsgsQueueKeyName, KernelMsgsQueueRecordLength, _kernelMsgsQueueId,
-                                                        KernelMsgsQueueName, policy.BiosEventLogRetentionPeriodInDays);
+                                                        KernelMsgsQueueName, policy.KernelMsgLogRetentionPeriodInDays);
 
                     PrimaryAction.PerformPrimaryAction(out IpcStatusEventArgs primaryActionCompleteArgs);
                     PrimaryAction.ReportStatus(primaryActionCompleteArgs.MessageType, primaryActionCompleteArgs.Message, null, true);
