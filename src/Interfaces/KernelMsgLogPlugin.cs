@@ -25,9 +25,10 @@ using System.Text;
 namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
 {
     /// <summary>
-    /// The Id here must stay equal to PluginId, which the constructors pass to the base class.
+    /// Records the kernel driver's messages in a signed Secure Event Log queue; the attribute's Id
+    /// is PluginId, which the constructors also pass to the base class.
     /// </summary>
-    [PluginInfo(Name = PluginName, Version = "1.0", Id = "A154F288-3C15-4706-97F0-4473ECAA5C46")]
+    [PluginInfo(Name = PluginName, Version = PluginVersion, Id = PluginId)]
     public class KernelMsgLogPlugin:TrustedDevicePluginBase
     {
         #region Manager Specific Members ...
