@@ -312,7 +312,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
         /// Builds RSA/PKCS#1 SHA-256 signing parameters; the key length in bytes is the modulus
         /// length, e.g. 128 bytes for a 1024-bit key.
         /// </summary>
-        private static EventQueueSigningParameters BuildEventQueueSigningParameters (RsaSigningKey key1)
+        private static EventQueueSigningParameters BuildEventQueueSigningParameters (RsaSigningKey signingKey)
         {
             // build signing parameters
             Sel.Interfaces.EventQueueSigningParameters signingParameters =
@@ -320,8 +320,8 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
                     {
                         SignaturePadding = SecureEventLogSignaturePaddingAlgorithm.Pkcs1PaddingSignature,
                         SigningAlgorithm = SecureEventLogSigningAlgorithm.AlgorithmRsa,
-                        SigningKey = key1.GetBytes(),
-                        SigningKeyLengthInBytes = key1.PrivateKey.Modulus.Length,
+                        SigningKey = signingKey.GetBytes(),
+                        SigningKeyLengthInBytes = signingKey.PrivateKey.Modulus.Length,
                         HashAlgorithm = SecureEventLogHashAlgorithm.Sha256
                     };
             return signingParameters;
@@ -393,11 +393,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
             LogHelper?.LogVerbose($"Creating or opening {queueName} event log");
 
             //--------------- open key ------------
-            RsaSigningKey key1 = new RsaSigningKey(keyLength);
+            RsaSigningKey signingKey = new RsaSigningKey(keyLength);
             try
             {
 
-                key1.Open(_secureStorage, keyName);
+                signingKey.Open(_secureStorage, keyName);
             }
             catch (KeyNotFoundException keyEx)
             {
@@ -409,7 +409,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
 
                 // A fresh key cannot verify an existing log, so the queue is opened with create
                 // set, which throws if the log already exists.
-                key1.Create(_secureStorage, keyName);
+                signingKey.Create(_secureStorage, keyName);
                 create = true;
             }
             catch (Exception ex)
@@ -421,7 +421,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
 
             // build signing parameters and queue metadata
             {
-                var signingParameters = BuildEventQueueSigningParameters(key1);
+                var signingParameters = BuildEventQueueSigningParameters(signingKey);
 
                 var metadata = BuildEventQueueMetadata(recordLength, queueName, retentionPeriodInDays);
 
