@@ -141,12 +141,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
             // The reported plugin version comes from the assembly file version, while
             // PluginVersion is reported as the API version.
             var fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            var versionString = fileVersionInfo.FileVersion;
             PluginInfo = new AgentPluginInfo
             {
                 PluginName = PluginName,
                 PluginGuid = new Guid(PluginId),
-                PluginVersion = versionString,
+                PluginVersion = fileVersionInfo.FileVersion,
                 PluginApiVersion = PluginVersion,
                 PluginDescription = Resources.PluginDescriptionKernelMsgLogPlugin,
                 PluginState = Resources.ManagerStateActive,
@@ -200,10 +199,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
         {
             LogHelper?.LogInfo("AcquireInterfaceForSecureEventLog - Searching for Secure Event Log plugin");
 
-            var secureEventLogPlugin =
-                AcquireInterfaceFromPlugin<ISecureEventLogPlugin>("B0A297AC-0063-4BA0-97BA-1BBE9BBBE283");
-
-            return secureEventLogPlugin;
+            return AcquireInterfaceFromPlugin<ISecureEventLogPlugin>("B0A297AC-0063-4BA0-97BA-1BBE9BBBE283");
         }
 
         #endregion Private Functions
@@ -294,8 +290,6 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
                             _kernelMsgsLog.Dispose();
                             _kernelMsgsLog = null;
                         }
-
-                        return;
                     },
 
                     // Default to notifying the common helper manager that we've stopped.
@@ -315,16 +309,14 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
         private static EventQueueSigningParameters BuildEventQueueSigningParameters (RsaSigningKey signingKey)
         {
             // build signing parameters
-            Sel.Interfaces.EventQueueSigningParameters signingParameters =
-                new EventQueueSigningParameters
-                    {
-                        SignaturePadding = SecureEventLogSignaturePaddingAlgorithm.Pkcs1PaddingSignature,
-                        SigningAlgorithm = SecureEventLogSigningAlgorithm.AlgorithmRsa,
-                        SigningKey = signingKey.GetBytes(),
-                        SigningKeyLengthInBytes = signingKey.PrivateKey.Modulus.Length,
-                        HashAlgorithm = SecureEventLogHashAlgorithm.Sha256
-                    };
-            return signingParameters;
+            return new EventQueueSigningParameters
+            {
+                SignaturePadding = SecureEventLogSignaturePaddingAlgorithm.Pkcs1PaddingSignature,
+                SigningAlgorithm = SecureEventLogSigningAlgorithm.AlgorithmRsa,
+                SigningKey = signingKey.GetBytes(),
+                SigningKeyLengthInBytes = signingKey.PrivateKey.Modulus.Length,
+                HashAlgorithm = SecureEventLogHashAlgorithm.Sha256
+            };
         }
         /// <summary>
         /// Builds time-based metadata; a retention of 0 means records are kept forever.
@@ -367,7 +359,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
             }
             catch (SecureEventLogGeneralException exception)
             {
-                PrimaryAction.LogAndReportException($"Secure Event Log exception", exception);
+                PrimaryAction.LogAndReportException("Secure Event Log exception", exception);
             }
             catch (SecureEventLogQueueExistsException exception)
             {
@@ -420,13 +412,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
             }
 
             // build signing parameters and queue metadata
-            {
-                var signingParameters = BuildEventQueueSigningParameters(signingKey);
+            var signingParameters = BuildEventQueueSigningParameters(signingKey);
 
-                var metadata = BuildEventQueueMetadata(recordLength, queueName, retentionPeriodInDays);
+            var metadata = BuildEventQueueMetadata(recordLength, queueName, retentionPeriodInDays);
 
-                return TryOpenQueue(create, queueId, queueName, signingParameters, metadata);
-            }
+            return TryOpenQueue(create, queueId, queueName, signingParameters, metadata);
         }
 
 
