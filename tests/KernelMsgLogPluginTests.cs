@@ -126,6 +126,15 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Tests
         }
 
         [Fact]
+        public void KeyWithoutItsQueueStillAnswersMessages()
+        {
+            StartPlugin().Dispose();
+            File.Delete(Path.Combine(_folder, "SecureEventLog", KernelMsgsQueueId + ".queue"));
+            using var plugin = StartPlugin();
+            Assert.Equal(0u, SendLog(4, "queue lost"));
+        }
+
+        [Fact]
         public void HeartbeatIsAnsweredWithItsComplement()
         {
             using var plugin = StartPlugin();

@@ -474,7 +474,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.KernelMsgLog.Interfaces
                         IEventData eventData = new SystemNotificationEventRecord((SystemNotificationEventRecordSystemMessageId)SystemNotificationEventRecordMemberName.LINUXDTD_INFORMATION,
                                                                                  Encoding.UTF8.GetBytes(mesg.MessageText),
                                                                                   (EventSeverity) mesg.Level);
-                        _kernelMsgsLog.Post(eventData);
+                        _kernelMsgsLog?.Post(eventData);
                     }
                 }
                 else
