@@ -139,11 +139,12 @@ namespace Torritix.TrustedDevice.Sel.Interfaces
         public List<(DateTime Time, byte[] Record, byte[] Signature)> ReadRecords(Guid queueId)
         {
             // A queue that was never opened, or whose file is gone, has no records.
-            if (!File.Exists(QueuePath(queueId)))
+            var path = QueuePath(queueId);
+            if (!File.Exists(path))
             {
                 return new List<(DateTime, byte[], byte[])>();
             }
-            return File.ReadLines(QueuePath(queueId)).Skip(1).Select(line => line.Split(' '))
+            return File.ReadLines(path).Skip(1).Select(line => line.Split(' '))
                 .Select(fields => (DateTime.Parse(fields[0], null, DateTimeStyles.RoundtripKind),
                                    Convert.FromBase64String(fields[1]), Convert.FromBase64String(fields[2])))
                 .ToList();
